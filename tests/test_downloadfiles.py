@@ -65,24 +65,26 @@ def test_help_without_arguments_and_with_question_mark(tmp_path):
         assert "/d - destination path;" in result.stdout and "/t - time out (min)" in result.stdout
 
 
-def test_normal_mode_downloads_with_progress_and_log(site):
+def download(site, *switches):
     tmp_path, url = site
-    result = run(tmp_path, "/s" + url + "file.bin", "/d%s" % (tmp_path / "out.bin"))
+    result = run(tmp_path, *switches, "/s" + url + "file.bin", "/d%s" % (tmp_path / "out.bin"))
     assert result.returncode == 0
     assert (tmp_path / "out.bin").read_bytes() == (tmp_path / "www" / "file.bin").read_bytes()
-    assert "DownloadLargeFile() Read (kB)" in result.stdout
-    assert "Download file process is completely finished" in result.stdout
-    assert "-- DownloadFiles Normal mode --" in log_text(tmp_path)
+    return result.stdout, log_text(tmp_path)
+
+
+def test_normal_mode_downloads_with_progress_and_log(site):
+    console, log = download(site)
+    assert "DownloadLargeFile() Read (kB)" in console
+    assert "Download file process is completely finished" in console
+    assert "-- DownloadFiles Normal mode --" in log
 
 
 def test_silent_mode_keeps_log_off_the_console(site):
-    tmp_path, url = site
-    result = run(tmp_path, "/q", "/s" + url + "file.bin", "/d%s" % (tmp_path / "out.bin"))
-    assert result.returncode == 0
-    assert (tmp_path / "out.bin").read_bytes() == (tmp_path / "www" / "file.bin").read_bytes()
-    assert "DownloadFiles" not in result.stdout and "Download file" not in result.stdout
-    assert "-- DownloadFiles Silent mode --" in log_text(tmp_path)
-    assert "Download file process is completely finished" in log_text(tmp_path)
+    console, log = download(site, "/q")
+    assert "DownloadFiles" not in console and "Download file" not in console
+    assert "-- DownloadFiles Silent mode --" in log
+    assert "Download file process is completely finished" in log
 
 
 def test_https_accepts_self_signed_and_refuses_unknown_ca(site):
