@@ -60,7 +60,7 @@ namespace DownloadFiles
                     }
                     if (arg.StartsWith("/t"))
                     {
-                        _timer = Convert.ToInt32(arg.Remove(0, 2).Trim());
+                        int.TryParse(arg.Remove(0, 2).Trim(), out _timer);
                     }
                 }
             }
@@ -164,7 +164,7 @@ namespace DownloadFiles
                 return true;   // Good certificate.
             }
             _log.AppendLine(string.Format("Certificate error: {0}", sslPolicyErrors.ToString()));
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)    //RemoteCertificateChainErrors
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)    //RemoteCertificateChainErrors only, host name matches
             {   //The certificate is self-signed
 
                 if (chain != null && chain.ChainStatus != null)
