@@ -17,8 +17,8 @@ namespace DownloadFiles
         //EXIT CODE
         const int Succeed = 0;
         const int FileDoesntExists = 1;
-        const int AccessDenied = 2;
-        const int UnauthorizedException = 3;
+        const int SecureChannelFailure = 2;
+        const int AccessDenied = 3;
         const int TimeOutException = 4;
         const int OtherException = 5;
         static string _msgFinished = "Download file process is completely finished";
@@ -79,18 +79,18 @@ namespace DownloadFiles
             }
             catch (WebException ex)
             {
-                System.Environment.ExitCode = 5;
+                System.Environment.ExitCode = OtherException;
                 if (ex.Status == WebExceptionStatus.Timeout)
                 {
-                    System.Environment.ExitCode = 4;
+                    System.Environment.ExitCode = TimeOutException;
                 }
                 if (ex.Status == WebExceptionStatus.SecureChannelFailure)
                 {
-                    System.Environment.ExitCode = 2;
+                    System.Environment.ExitCode = SecureChannelFailure;
                 }
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    System.Environment.ExitCode = 1;
+                    System.Environment.ExitCode = FileDoesntExists;
                 }
                 _log.AppendLine($" DownloadLargeFile() EXCEPTION: {ex.Message} in downloading URL:{source} file:{destination}");
                 System.Environment.Exit(System.Environment.ExitCode);
@@ -99,36 +99,36 @@ namespace DownloadFiles
             {
                 _log.AppendLine("");
                 _log.AppendLine($" DownloadLargeFile() EXCEPTION: {ex.Message} in downloading URL:{source} file:{destination}");
-                System.Environment.ExitCode = 1;
+                System.Environment.ExitCode = FileDoesntExists;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
             catch (System.Security.SecurityException ex)
             {
                 _log.AppendLine($" DownloadLargeFile() EXCEPTION: {ex.Message} in downloading URL:{source} file:{destination}");
-                System.Environment.ExitCode = 2;
+                System.Environment.ExitCode = SecureChannelFailure;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
             catch (System.UnauthorizedAccessException ex)
             {
                 EventLog.WriteEntry("Fabrikam PS360 DownloadFile", "Error : " + ex.Message + " in downloading URL:" + source + " file:" + destination + " " + ex.StackTrace, EventLogEntryType.Error, 1001);
                 _log.AppendLine($" DownloadLargeFile() EXCEPTION: {ex.Message} in downloading URL:{source} file:{destination}");
-                System.Environment.ExitCode = 3;
+                System.Environment.ExitCode = AccessDenied;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
             catch (System.ApplicationException ex)
             {
                 _log.AppendLine($" DownloadLargeFile() EXCEPTION: {ex.Message} in downloading URL:{source} file:{destination}");
-                System.Environment.ExitCode = 4;
+                System.Environment.ExitCode = TimeOutException;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
             catch (Exception ex)
             {
                 _log.AppendLine($" DownloadLargeFile() EXCEPTION: {ex.Message} in downloading URL:{source} file:{destination}");
-                System.Environment.ExitCode = 5;
+                System.Environment.ExitCode = OtherException;
                 System.Environment.Exit(System.Environment.ExitCode);
             }
             _log.FreeConsoleApp();
-            System.Environment.ExitCode = 0;
+            System.Environment.ExitCode = Succeed;
             System.Environment.Exit(System.Environment.ExitCode);
         }
 
