@@ -57,24 +57,24 @@ namespace DownloadFiles
         {
             try
             {
-                string Str1 = "Input arguments: \n";
-                string Str2 = "/q - Silent mode; \n";
-                string Str3 = "/s - Source path; \n";
-                string Str4 = "/d - destination path; \n";
-                string Str5 = "/t - time out (min) \n";
-                string Str6 = $"Example: /q /s{"\"http://testsite/app.exe\""} /d{ "\"c:\\app.exe\"" } /t{"20"}";
+                string header = "Input arguments: \n";
+                string silentMode = "/q - Silent mode; \n";
+                string sourcePath = "/s - Source path; \n";
+                string destinationPath = "/d - destination path; \n";
+                string timeOut = "/t - time out (min) \n";
+                string example = "Example: /q /s\"http://testsite/app.exe\" /d\"c:\\app.exe\" /t20";
                 if (!_isSilent)
                 {
-                    Console.WriteLine(Str1);
-                    Console.WriteLine(Str2);
-                    Console.WriteLine(Str3);
-                    Console.WriteLine(Str4);
-                    Console.WriteLine(Str5);
-                    Console.WriteLine(Str6);
+                    Console.WriteLine(header);
+                    Console.WriteLine(silentMode);
+                    Console.WriteLine(sourcePath);
+                    Console.WriteLine(destinationPath);
+                    Console.WriteLine(timeOut);
+                    Console.WriteLine(example);
                 }
                 if (_logPath != null)
                 {
-                    File.AppendAllText(_logPath, $"{DateTime.Now.ToShortDateString()} { DateTime.Now.ToShortTimeString()}\t{Str6}");
+                    File.AppendAllText(_logPath, $"{DateTime.Now.ToShortDateString()} { DateTime.Now.ToShortTimeString()}\t{example}");
                 }
             }
             catch { }
@@ -99,7 +99,7 @@ namespace DownloadFiles
         }
         public void FreeConsoleApp()
         {
-            Console.WriteLine($"Press 'Enter' key ...");
+            Console.WriteLine("Press 'Enter' key ...");
             FreeConsole(); 
         }
         public void AppendLine(string text)
