@@ -234,13 +234,12 @@ namespace DownloadFiles
 
                     if (_buffCount > 10000)
                     {
-                        string ss = (output.Length / 1024).ToString();
-                        _log.AppendLine($" DownloadLargeFile() Read (kB) {ss}");
+                        _log.AppendLine($" DownloadLargeFile() Read (kB) {output.Length / 1024}");
                         _buffCount = 0;
                     }
                 }
             }
-            _log.AppendLine($"{_msgFinished}");
+            _log.AppendLine(_msgFinished);
         }
     }
 }
